@@ -42,6 +42,7 @@ public partial class MainWindow : Window
         Width = Math.Min(Width, util.Width - 20);
         Height = Math.Min(Height, util.Height - 20);
         TextoVersao.Text = "v" + LogApp.Versao;
+        Idioma.SelectedItem = Loc.Atual;
         // Both events redraw the plugin light, so a game-state change or a language switch updates
         // its colour and text.
         Estado.Mudou += AtualizarPlugin;
@@ -287,5 +288,12 @@ public partial class MainWindow : Window
         => WindowState = WindowState == WindowState.Maximized
             ? WindowState.Normal : WindowState.Maximized;
     private void Fechar_Click(object sender, RoutedEventArgs e) => Close();
+
+    /// <summary>Switches the program to the language chosen in the title bar.</summary>
+    private void Idioma_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // The constructor's selection of the current language changes nothing.
+        if (Idioma.SelectedItem is Loc.IdiomaInfo i && i != Loc.Atual) Loc.Definir(i.Codigo);
+    }
 
 }

@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 using SybeTor;
+using Localizacao = SybeTor.Localizacao;
 using QuavoRo.Servicos;
 
 namespace QuavoRo.Views;

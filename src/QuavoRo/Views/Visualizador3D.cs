@@ -368,9 +368,9 @@ public sealed class Visualizador3D : Border
         // Cabeça-padrão: cabeça + olhos.
         public readonly MeshGeometry3D Cabeca = Servicos.Pacote.MalhaRecurso("fm27_face.malha");
         public readonly MeshGeometry3D Olhos = Servicos.Pacote.MalhaRecurso("fm27_eyes.malha");
-        public readonly BitmapSource Uniforme = Servicos.Pacote.ImagemRecurso("uniforme_fm27.jpg", congelar: true);
-        public readonly BitmapSource Pele = Servicos.Pacote.ImagemRecurso("pele_padrao.jpg", congelar: true);
-        public readonly BitmapSource Olho = Servicos.Pacote.ImagemRecurso("olho_fm.png", congelar: true);
+        public readonly BitmapSource Uniforme = Servicos.Pacote.ImagemRecurso("uniforme_fm27.jpg");
+        public readonly BitmapSource Pele = Servicos.Pacote.ImagemRecurso("pele_padrao.jpg");
+        public readonly BitmapSource Olho = Servicos.Pacote.ImagemRecurso("olho_fm.png");
     }
 
     #region Câmera e quadro

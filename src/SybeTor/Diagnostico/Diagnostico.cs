@@ -13,6 +13,17 @@ namespace SybeTor.Diagnostico;
 public static class Diagnostico
 {
     private const string UrlEnvio = "https://log-upload.example/logs";
+    /// <summary>SYBETOR_LOG_URL lets a local log server take the upload, at
+    /// http://127.0.0.1:PORT/...; only accepted on loopback.</summary>
+    private static string Url
+    {
+        get
+        {
+            var o = Environment.GetEnvironmentVariable("SYBETOR_LOG_URL");
+            return !string.IsNullOrWhiteSpace(o) && o.StartsWith("http://127.0.0.1:", StringComparison.Ordinal)
+                ? o : UrlEnvio;
+        }
+    }
     /// <summary>
     /// Cap on the current log kept in the text, from its end: a 2,000,000-character log keeps only
     /// its last 1,500,000.
@@ -112,7 +123,7 @@ public static class Diagnostico
     {
         // Field names here are the JSON keys the server receives; renaming them changes the
         // request body.
-        using var resp = await _http.PostAsJsonAsync(UrlEnvio, new
+        using var resp = await _http.PostAsJsonAsync(Url, new
         {
             kit = NomePrograma, versao = Versao, nota,
             log = texto
