@@ -125,7 +125,7 @@ public partial class TelaConverter : UserControl
             Visor.DefinirPele(Pacote.PeleDo(p, _opcoes.Tom ?? 8));
         }
         catch (Motor.ErroMotor ex) { MainWindow.Atual?.Definir(Mensagem(ex)); }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or NotSupportedException)
+        catch (Exception ex)
         {
             LogApp.Registrar($"preview: {ex.Message}");
             MainWindow.Atual?.Definir(ex.Message);
