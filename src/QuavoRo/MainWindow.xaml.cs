@@ -24,13 +24,13 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Sizes the window to the work area so it fits on small screens: on a 900-pixel-high work area
-    /// MinHeight and Height both become 900, then Height is trimmed to 880 below.
+    /// MinHeight becomes 880 and Height 900, then Height is trimmed to 880 below.
     /// </summary>
     public MainWindow()
     {
         InitializeComponent();
         double area = SystemParameters.WorkArea.Height;
-        MinHeight = Math.Min(960, area);
+        MinHeight = Math.Min(960, area - 20);
         Height = Math.Min(1080, area);
         // Set before anything can ask for a confirmation, so code without a window reference can
         // use this instance as the dialog owner.

@@ -95,76 +95,80 @@ public static class Motor
         string ponte = Ponte ?? throw new ErroMotor("SEM_MOTOR", "");
         // Each call gets its own temp file, so runs going at the same time never share parameters.
         string arqParams = Path.Combine(Path.GetTempPath(), $"ffc_{Guid.NewGuid():N}.json");
-        await File.WriteAllTextAsync(arqParams, JsonSerializer.Serialize(parametros ?? new { }), Encoding.UTF8, cancelar);
-
-        var psi = new ProcessStartInfo(python)
+        // The parameters file goes in every case, also when the run is cancelled or fails.
+        try
         {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true,
-            StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
-            WorkingDirectory = Path.GetDirectoryName(ponte)!,
-        };
-        psi.ArgumentList.Add("-I");
-        psi.ArgumentList.Add(ponte);
-        psi.ArgumentList.Add(comando);
-        psi.ArgumentList.Add(arqParams);
-        psi.Environment["PYTHONIOENCODING"] = "utf-8";
-        LogApp.Registrar($"engine: {comando}");
+            await File.WriteAllTextAsync(arqParams, JsonSerializer.Serialize(parametros ?? new { }), Encoding.UTF8, cancelar);
 
-        // A null from Start is reported as SEM_PYTHON, with the executable path as the detail.
-        using var proc = Process.Start(psi) ?? throw new ErroMotor("SEM_PYTHON", python);
-        var stderr = new StringBuilder();
-        // Stderr is drained in the background so a full pipe can't stall the child while stdout is
-        // being read. The handler runs on another thread, hence the lock.
-        proc.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (stderr) stderr.AppendLine(e.Data); };
-        proc.BeginErrorReadLine();
-        // Cancelling kills the whole process tree. The pending ReadLineAsync or WaitForExitAsync
-        // then throws OperationCanceledException.
-        using var reg = cancelar.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
-
-        JsonNode? resultado = null;
-        ErroMotor? erro = null;
-        string? linha;
-        while ((linha = await proc.StandardOutput.ReadLineAsync(cancelar)) != null)
-        {
-            JsonNode? msg;
-            // Lines that are not JSON, such as stray prints, are skipped.
-            try { msg = JsonNode.Parse(linha); } catch { continue; }
-            // Unknown "t" values are ignored. "etapa" and "log" are dropped when there is no
-            // progresso. A later "fim" or "erro" replaces an earlier one.
-            switch ((string?)msg?["t"])
+            var psi = new ProcessStartInfo(python)
             {
-                case "etapa" when progresso != null:
-                    progresso.Report(new Evento("etapa", (string?)msg!["id"] ?? "", (string?)msg["texto"] ?? ""));
-                    break;
-                case "log" when progresso != null:
-                    progresso.Report(new Evento("log", "", (string?)msg!["texto"] ?? ""));
-                    break;
-                case "fim":
-                    resultado = msg!["dados"];
-                    break;
-                case "erro":
-                    erro = new ErroMotor((string?)msg!["texto"] ?? "?", (string?)msg["detalhe"] ?? "");
-                    break;
-            }
-        }
-        await proc.WaitForExitAsync(cancelar);
-        try { File.Delete(arqParams); } catch { }
+                UseShellExecute = false, CreateNoWindow = true,
+                RedirectStandardOutput = true, RedirectStandardError = true,
+                StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
+                WorkingDirectory = Path.GetDirectoryName(ponte)!,
+            };
+            psi.ArgumentList.Add("-I");
+            psi.ArgumentList.Add(ponte);
+            psi.ArgumentList.Add(comando);
+            psi.ArgumentList.Add(arqParams);
+            psi.Environment["PYTHONIOENCODING"] = "utf-8";
+            LogApp.Registrar($"engine: {comando}");
 
-        // An "erro" wins even if a "fim" also came.
-        if (erro != null)
-        {
-            LogApp.Registrar($"engine error ({comando}): {erro.Codigo}\n{erro.Detalhe}");
-            throw erro;
+            // A null from Start is reported as SEM_PYTHON, with the executable path as the detail.
+            using var proc = Process.Start(psi) ?? throw new ErroMotor("SEM_PYTHON", python);
+            var stderr = new StringBuilder();
+            // Stderr is drained in the background so a full pipe can't stall the child while stdout is
+            // being read. The handler runs on another thread, hence the lock.
+            proc.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (stderr) stderr.AppendLine(e.Data); };
+            proc.BeginErrorReadLine();
+            // Cancelling kills the whole process tree. The pending ReadLineAsync or WaitForExitAsync
+            // then throws OperationCanceledException.
+            using var reg = cancelar.Register(() => { try { proc.Kill(entireProcessTree: true); } catch { } });
+
+            JsonNode? resultado = null;
+            ErroMotor? erro = null;
+            string? linha;
+            while ((linha = await proc.StandardOutput.ReadLineAsync(cancelar)) != null)
+            {
+                JsonNode? msg;
+                // Lines that are not JSON, such as stray prints, are skipped.
+                try { msg = JsonNode.Parse(linha); } catch { continue; }
+                // Unknown "t" values are ignored. "etapa" and "log" are dropped when there is no
+                // progresso. A later "fim" or "erro" replaces an earlier one.
+                switch ((string?)msg?["t"])
+                {
+                    case "etapa" when progresso != null:
+                        progresso.Report(new Evento("etapa", (string?)msg!["id"] ?? "", (string?)msg["texto"] ?? ""));
+                        break;
+                    case "log" when progresso != null:
+                        progresso.Report(new Evento("log", "", (string?)msg!["texto"] ?? ""));
+                        break;
+                    case "fim":
+                        resultado = msg!["dados"];
+                        break;
+                    case "erro":
+                        erro = new ErroMotor((string?)msg!["texto"] ?? "?", (string?)msg["detalhe"] ?? "");
+                        break;
+                }
+            }
+            await proc.WaitForExitAsync(cancelar);
+
+            // An "erro" wins even if a "fim" also came.
+            if (erro != null)
+            {
+                LogApp.Registrar($"engine error ({comando}): {erro.Codigo}\n{erro.Detalhe}");
+                throw erro;
+            }
+            // With no "fim" and no "erro", whatever stderr holds, such as a Python traceback, becomes
+            // the error detail.
+            if (resultado == null)
+            {
+                string err = stderr.ToString();
+                LogApp.Registrar($"engine ended without result ({comando}), exit {proc.ExitCode}\n{err}");
+                throw new ErroMotor("SEM_RESULTADO", err);
+            }
+            return resultado;
         }
-        // With no "fim" and no "erro", whatever stderr holds, such as a Python traceback, becomes
-        // the error detail.
-        if (resultado == null)
-        {
-            string err = stderr.ToString();
-            LogApp.Registrar($"engine ended without result ({comando}), exit {proc.ExitCode}\n{err}");
-            throw new ErroMotor("SEM_RESULTADO", err);
-        }
-        return resultado;
+        finally { try { File.Delete(arqParams); } catch { } }
     }
 }

@@ -291,8 +291,9 @@ public partial class TelaBiblioteca : UserControl
                     Localizacao.Loc.T("bib.reconverterFalhas", falhas.Count, string.Join("\n", falhas.Take(15))));
         }
         catch (Motor.ErroMotor ex) { Caixa.Aviso(janela, Localizacao.Loc.T("bib.reconverterTodos"), TelaConverter.Mensagem(ex)); }
+        catch (Exception ex) { Caixa.Aviso(janela, Localizacao.Loc.T("bib.reconverterTodos"), ex.Message); }
         finally { ReconverterTodos.IsEnabled = true; }
-        // This runs after a success and also after an engine error, so the list shows whatever the
+        // This runs after a success and also after any error, so the list shows whatever the
         // batch left on disk.
         Recarregar();
         MainWindow.Atual?.AtualizarPlugin();

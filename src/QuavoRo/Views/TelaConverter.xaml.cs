@@ -54,9 +54,9 @@ public partial class TelaConverter : UserControl
             lista = r?["rostos"]?.AsArray().Select(x => new Rosto(
                 (string?)x?["rosto"] ?? "", (string?)x?["nome"] ?? "", (string?)x?["id"] ?? "")).ToList() ?? [];
         }
-        catch (Motor.ErroMotor ex)
+        catch (Exception ex)
         {
-            Caixa.Aviso(Window.GetWindow(this)!, Loc.T("main.abaConverter"), Mensagem(ex));
+            Caixa.Aviso(Window.GetWindow(this)!, Loc.T("main.abaConverter"), ex is Motor.ErroMotor m ? Mensagem(m) : ex.Message);
             return;
         }
         Rostos.ItemsSource = lista;
@@ -168,6 +168,7 @@ public partial class TelaConverter : UserControl
             MainWindow.Atual?.Definir(Loc.T("conv.convertido", (string?)s?["pasta"] ?? ""));
         }
         catch (Motor.ErroMotor ex) { Caixa.Aviso(janela, Loc.T("main.abaConverter"), Mensagem(ex)); }
+        catch (Exception ex) { Caixa.Aviso(janela, Loc.T("main.abaConverter"), ex.Message); }
         finally { AtualizarBotao(); }
     }
 

@@ -118,9 +118,14 @@ public sealed class Visualizador3D : Border
         if (!interativo) return;
 
         DefinirUniforme(_uniformeUsuario);
-        // The handler on the static event keeps this instance referenced for as long as the event
-        // exists.
-        UniformeMudou += () => DefinirUniforme(_uniformeUsuario);
+        // The static events hold this instance only while it is loaded, so a closed window's viewer
+        // is released; loading again re-applies the kit it may have missed.
+        Loaded += (_, _) =>
+        {
+            UniformeMudou -= AplicarUniforme; UniformeMudou += AplicarUniforme; AplicarUniforme();
+            CompositionTarget.Rendering -= Quadro; CompositionTarget.Rendering += Quadro;
+        };
+        Unloaded += (_, _) => { UniformeMudou -= AplicarUniforme; CompositionTarget.Rendering -= Quadro; };
 
         MouseLeftButtonDown += (_, e) =>
         {
@@ -155,13 +160,14 @@ public sealed class Visualizador3D : Border
         {
             // Zooming only changes the target distance, clamped to 0.35–9.0. Each notch is ×0.87
             // in or ×1.15 out. Restarting from the current position keeps an animation already in
-            // progress from jumping.
+            // progress from jumping, and it still ends on its target.
             _distPara = Math.Clamp(_distPara * (e.Delta > 0 ? 0.87 : 1.15), 0.35, 9.0);
-            _distDe = _distancia; _alvoDe = _alvo; _alvoPara = _alvo; _anima = 0;
+            _distDe = _distancia; _alvoDe = _alvo; _anima = 0;
         };
         Cursor = System.Windows.Input.Cursors.SizeAll;
-        CompositionTarget.Rendering += Quadro;
     }
+
+    private void AplicarUniforme() => DefinirUniforme(_uniformeUsuario);
 
     /// <summary>Gira o modelo sozinho a cada quadro enquanto ativo.</summary>
     public bool Girar
@@ -377,7 +383,7 @@ public sealed class Visualizador3D : Border
     // ---- Câmera: interpolação suave até o foco ------------------------------
     private void Quadro(object? s, EventArgs e)
     {
-        // Hidden viewers skip all work, but the callback stays attached.
+        // Hidden viewers skip all work; the callback stays attached while the viewer is loaded.
         if (!IsVisible) return;
         // Auto spin pauses while the user is dragging.
         if (_girar && _arraste is null)
