@@ -41,7 +41,7 @@ public class JogoTests
         string faces = Jogo.PastaFaces!;
         string inteira = Ambiente.PacoteCompleto(Path.Combine(faces, "12", "face.tface"), "Ana Lima", 12);
         Directory.CreateDirectory(Path.Combine(faces, "13"));
-        Ambiente.Pacote(Path.Combine(faces, "14", "face.tface"), ["name=Sem Olhos", "part=eyes|eyes|eyes.bin|falta.png"], "eyes.bin");
+        Ambiente.Pacote(Path.Combine(faces, "14", "face.tface"), ["name=Sem Olhos", "part=head|head|eyes.bin|", "part=eyes|eyes|eyes.bin|falta.png"], "eyes.bin");
         Directory.CreateDirectory(Path.Combine(faces, "15"));
         File.WriteAllText(Path.Combine(faces, "15", "face.tface"), "não é zip");
         Directory.CreateDirectory(Path.Combine(faces, "0"));

@@ -121,7 +121,8 @@ public sealed class FaceInstalada
             using var info = (z.GetEntry("info.txt") ?? throw new InvalidDataException("info.txt")).Open();
             foreach (var l in new StreamReader(info, Encoding.UTF8).ReadToEnd().Split('\n').Select(l => l.Trim()))
             {
-                // os arquivos que a linha nomeia: malha e textura de uma peça, ou a textura
+                // os arquivos que a linha nomeia: malha e textura de uma peça, ou a textura;
+                // a textura vazia de uma peça é opcional
                 string[] nomes = [];
                 if (l.StartsWith("name=")) Nome = l[5..];
                 else if (l.StartsWith("part=") && l[5..].Split('|') is { Length: >= 4 } p)
@@ -131,7 +132,7 @@ public sealed class FaceInstalada
                 }
                 else if (l.StartsWith("body=")) nomes = [l[5..]];
                 else if (l.StartsWith("ink=")) { Tinta = true; nomes = [l[4..]]; }
-                Erro ??= nomes.FirstOrDefault(n => z.GetEntry(n) is null);
+                Erro ??= nomes.FirstOrDefault(n => n.Length > 0 && z.GetEntry(n) is null);
             }
         }
         catch (InvalidDataException ex) { Erro = ex.Message; }
