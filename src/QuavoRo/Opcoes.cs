@@ -27,8 +27,8 @@ public sealed class Opcoes
     /// </summary>
     public double? OlhoFrente { get; set; }                 // default 2.0
     public double Palpebras { get; set; }                   // --eye-offset, default 0.0
-    public double SombraOlho { get; set; } = 0.45;          // --eye-shadow-scale, default 0.45
-    public double BrilhoOlho { get; set; } = 0.45;          // default 0.45
+    public double SombraOlho { get; set; } = PadraoSombraOlho; // --eye-shadow-scale, default 0.45
+    public double BrilhoOlho { get; set; } = PadraoBrilhoOlho; // default 0.45
     public double Iris { get; set; } = 1.0;                 // --eye-iris-scale, default 1.0
     public int TexturaMax { get; set; } = 2048;             // --texture-size-max, default 2048
     /// <summary>

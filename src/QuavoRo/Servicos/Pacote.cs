@@ -82,8 +82,7 @@ public static class Pacote
                     // Only hair parts keep their alpha; every other part is loaded opaque.
                     bool c = p[1] == "hair";
                     var mh = Malha(Bytes(p[2]));
-                    var peca = new Peca3D { Nome = p[0], Cabelo = c, Malha = mh.Item1, Centros = mh.Item2, Indices = mh.Item3, Cor = p[3].Length > 0 ? Textura(Bytes(p[3]), !c, ladoMax) : null };
-                    b.Pecas.Add(peca);
+                    b.Pecas.Add(new Peca3D { Nome = p[0], Cabelo = c, Malha = mh.Item1, Centros = mh.Item2, Indices = mh.Item3, Cor = p[3].Length > 0 ? Textura(Bytes(p[3]), !c, ladoMax) : null });
                 }
             }
             else if (l.StartsWith("body="))

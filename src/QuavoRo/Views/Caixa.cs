@@ -77,13 +77,13 @@ public static class Caixa
             b.Click += (_, _) => caixa.Close();
             barra.Children.Add(b);
         }
-        var sim2 = new Button
+        var botaoSim = new Button
         {
             Content = sim, Style = (Style)app.FindResource("BtnPrimary"),
             Height = 36, IsDefault = true, MinWidth = 90,
         };
-        sim2.Click += (_, _) => { resultado = true; caixa.Close(); };
-        barra.Children.Add(sim2);
+        botaoSim.Click += (_, _) => { resultado = true; caixa.Close(); };
+        barra.Children.Add(botaoSim);
         miolo.Children.Add(barra);
 
         caixa.Content = new Border
