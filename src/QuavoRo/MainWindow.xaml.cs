@@ -83,7 +83,7 @@ public partial class MainWindow : Window
         }
     }
 
-    Servicos.AppUpdate.Release? _atualizacao;
+    AppUpdate.Release? _atualizacao;
     /// <summary>
     /// Guards against a second click starting another download while one is running.
     /// </summary>
@@ -253,7 +253,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException
             or UnauthorizedAccessException or InvalidDataException
-            or TaskCanceledException or System.ComponentModel.Win32Exception)
+            or TaskCanceledException or Win32Exception)
         {
             LogApp.Registrar($"Update failed: {ex}");
             // Restores the banner so the user can retry or dismiss it.

@@ -89,7 +89,7 @@ public static class Miniaturas
                     finally { try { File.Delete(arq); } catch { } }
                     // Mesma conversa do resto: o render do visor é longo, e o
                     // WPF trabalha entre um quadrado e outro, nunca no meio.
-                    await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+                    await Dispatcher.Yield(DispatcherPriority.Background);
                 }
             }
         }

@@ -52,7 +52,7 @@ public static class Motor
             // without calling Esquecer.
             if (cfg is not null && File.Exists(cfg)) return cfg;
             if (_python is not null) return _python;
-            var cands = new System.Collections.Generic.List<string>();
+            var cands = new List<string>();
             // Embutido: o Python que o instalador trouxe, ao lado do motor —
             // antes de qualquer Python do próprio computador.
             if (Ponte is { } p) cands.Add(Path.Combine(Path.GetDirectoryName(p)!, "python", "python.exe"));

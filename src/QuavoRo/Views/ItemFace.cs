@@ -15,7 +15,7 @@ public sealed class ItemFace : INotifyPropertyChanged
     /// An empty stored name falls back to the player lookup by Id, then to a localized placeholder.
     /// </summary>
     public string Nome => Face.Nome.Length > 0 ? Face.Nome
-        : Servicos.Jogadores.Nome(Face.Id) ?? Loc.T("bib.semNome");
+        : Jogadores.Nome(Face.Id) ?? Loc.T("bib.semNome");
     public string IdTexto => $"ID {Face.Id}";
     /// <summary>
     /// Shown in mebibytes with one decimal: 1572864 bytes reads "1.5 MB".

@@ -76,7 +76,7 @@ public partial class TelaBiblioteca : UserControl
         Contagem.Text = $"  {_todos.Count}";
     }
 
-    private void Lista_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void Lista_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (Lista.SelectedItem is not ItemFace i) return;
         _atual = i;
@@ -118,7 +118,7 @@ public partial class TelaBiblioteca : UserControl
             origem?.Caminho ?? Localizacao.Loc.T("bib.semOrigem"));
     }
 
-    private void Campo_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+    private void Campo_TextChanged(object sender, TextChangedEventArgs e)
     {
         if (_montando || _atual is null) return;
         // Salvar needs a positive numeric id, and either the id or the trimmed name must differ
@@ -306,7 +306,7 @@ public partial class TelaBiblioteca : UserControl
         ChipsDetalhe.Children.Add(new Border
         {
             Style = (Style)FindResource("Chip"), Tag = tipo,
-            Child = new TextBlock { Text = texto, FontSize = 11.5, FontWeight = System.Windows.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap }
+            Child = new TextBlock { Text = texto, FontSize = 11.5, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap }
         });
     }
 

@@ -164,7 +164,7 @@ public sealed class Visualizador3D : Border
             _distPara = Math.Clamp(_distPara * (e.Delta > 0 ? 0.87 : 1.15), 0.35, 9.0);
             _distDe = _distancia; _alvoDe = _alvo; _anima = 0;
         };
-        Cursor = System.Windows.Input.Cursors.SizeAll;
+        Cursor = Cursors.SizeAll;
     }
 
     private void AplicarUniforme() => DefinirUniforme(_uniformeUsuario);
